@@ -1,0 +1,7 @@
+namespace LanleRex.Enums
+{
+    public enum CertificateActionEnum
+    {
+        None, Install
+    }
+}

@@ -1,0 +1,8 @@
+namespace LanleRex.Enums
+{
+    public enum CertificateErrorMessageEnum
+    {
+        MainError,
+        IntalledToAnotherDevice
+    }
+}

@@ -1,0 +1,11 @@
+namespace LanleRex.Enums
+{
+    public enum CertificateStatusEnum
+    {
+        NotInstalled,
+        Installed,
+        Expired,
+        Invalid,
+        InstalledToAnotherDevice
+    }
+}

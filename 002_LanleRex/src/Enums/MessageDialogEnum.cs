@@ -1,0 +1,7 @@
+namespace LanleRex.Enums
+{
+    public enum MessageDialogEnum
+    {
+        Error, Success
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanleRex.GlobalModels
+{
+    public class DocumentSingRequest
+    {
+        public List<string>? DataToSign { get; set; }
+    }
+}
