@@ -147,7 +147,7 @@ public class SignController : WebApiController
                                 await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                                 {
                                     ErrorCode = 14,
-                                    ErrorMessage = this.rm.GetString(nameof(ErrorEnum._UserDidntEnterPin), culture),
+                                    ErrorMessage = this.rm.GetString(nameof(ErrorEnum.SignIsCanceled), culture),
                                     SignedDocuments = new List<string>()
                                 }), culture), "text/plain", Encoding.UTF8);
                             }
@@ -175,7 +175,7 @@ public class SignController : WebApiController
                                             await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                                             {
                                                 ErrorCode = 0,
-                                                ErrorMessage = this.rm.GetString(nameof(ErrorEnum._RequestHandledSuccessfully), culture),
+                                                ErrorMessage = this.rm.GetString(nameof(ErrorEnum.Success), culture),
                                                 SignedDocuments = signedDocuments
                                             }), culture), "text/plain", Encoding.UTF8);
                                         }
@@ -184,7 +184,7 @@ public class SignController : WebApiController
                                             await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                                             {
                                                 ErrorCode = 2,
-                                                ErrorMessage = this.rm.GetString(nameof(ErrorEnum._ErrorGettingCertificateFromLocalStore), culture),
+                                                ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateNotYetInstalled), culture),
                                                 SignedDocuments = new List<string>()
                                             }), culture), "text/plain", Encoding.UTF8);
                                         }
@@ -199,7 +199,7 @@ public class SignController : WebApiController
                                     await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                                     {
                                         ErrorCode = 1,
-                                        ErrorMessage = this.rm.GetString(nameof(ErrorEnum._UserEnteredWrongPin), culture),
+                                        ErrorMessage = this.rm.GetString(nameof(ErrorEnum.IncorrectCertificatePassword), culture),
                                         SignedDocuments = new List<string>()
                                     }), culture), "text/plain", Encoding.UTF8);
                                 }
@@ -216,7 +216,7 @@ public class SignController : WebApiController
                         new DocumentSignResponse()
                         {
                             ErrorCode = 7,
-                            ErrorMessage = this.rm.GetString(nameof(ErrorEnum.EncryptedKeyIsNotValidated),ValidateCulure())
+                            ErrorMessage = this.rm.GetString(nameof(ErrorEnum.EncryptedKeysIsRequired),ValidateCulure())
                         }), "text/plain", Encoding.UTF8);
                 }
                 else
@@ -225,7 +225,7 @@ public class SignController : WebApiController
                         new DocumentSignResponse()
                         {
                             ErrorCode = 8,
-                            ErrorMessage = this.rm.GetString(nameof(ErrorEnum.HmacSignatureIsNotValidated),ValidateCulure())
+                            ErrorMessage = this.rm.GetString(nameof(ErrorEnum.HMACSignatureIsRequired),ValidateCulure())
                         }), "text/plain", Encoding.UTF8);
                 }
             }
@@ -266,7 +266,7 @@ public class SignController : WebApiController
                 string jsonString = HttpSecurity.DecryptAES(request, this.AesKey, this.AesIV);
                 return new DecryptResult()
                 {
-                    ErrorCode = ErrorEnum._RequestHandledSuccessfully,
+                    ErrorCode = ErrorEnum.Success,
                     ErrorMessage = string.Empty,
                     Result = JsonSerializer.Deserialize<DocumentSingRequest>(jsonString,
                         new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
@@ -276,8 +276,8 @@ public class SignController : WebApiController
             {
                 return new DecryptResult()
                 {
-                    ErrorCode = ErrorEnum.HmacSignatureIsNotValidated,
-                    ErrorMessage = rm.GetString(ErrorEnum.HmacSignatureIsNotValidated.ToString(), culture)
+                    ErrorCode = ErrorEnum.HMACSignatureIsRequired,
+                    ErrorMessage = rm.GetString(ErrorEnum.HMACSignatureIsRequired.ToString(), culture)
                 };
             }
         }
@@ -287,8 +287,8 @@ public class SignController : WebApiController
 
             return new DecryptResult()
             {
-                ErrorCode = ErrorEnum.FailedToDecryptRequest,
-                ErrorMessage = rm.GetString(ErrorEnum.FailedToDecryptRequest.ToString(), culture)
+                ErrorCode = ErrorEnum.DecryptingRequestError,
+                ErrorMessage = rm.GetString(ErrorEnum.DecryptingRequestError.ToString(), culture)
             };
         }
     }
@@ -317,8 +317,8 @@ public class SignController : WebApiController
 
             return JsonSerializer.Serialize(new DocumentSignResponse()
             {
-                ErrorCode = (int)ErrorEnum.FailedToEncryptResponse,
-                ErrorMessage = rm.GetString(ErrorEnum.FailedToEncryptResponse.ToString(), culture)
+                ErrorCode = (int)ErrorEnum.EncryptResponseError,
+                ErrorMessage = rm.GetString(ErrorEnum.EncryptResponseError.ToString(), culture)
             });
         }
     }
@@ -346,7 +346,7 @@ public class SignController : WebApiController
                     return new DocumentSignResponse()
                     {
                         ErrorCode = 13,
-                        ErrorMessage = this.rm.GetString(nameof(ErrorEnum._RedirectToLogin), culture)
+                        ErrorMessage = this.rm.GetString(nameof(ErrorEnum.SessionIsOver), culture)
                     };
                 }
                 else if (response.ErrorCode == 40)
@@ -354,7 +354,7 @@ public class SignController : WebApiController
                     return new DocumentSignResponse()
                     {
                         ErrorCode = 10,
-                        ErrorMessage = this.rm.GetString(nameof(ErrorEnum._BadUserToken), culture)
+                        ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateNotFound), culture)
                     };
                 }
             }
@@ -370,7 +370,7 @@ public class SignController : WebApiController
                 return new DocumentSignResponse()
                 {
                     ErrorCode = 13,
-                    ErrorMessage = this.rm.GetString(nameof(ErrorEnum._RedirectToLogin), culture)
+                    ErrorMessage = this.rm.GetString(nameof(ErrorEnum.SessionIsOver), culture)
                 };
             }
         }
@@ -379,7 +379,7 @@ public class SignController : WebApiController
             return new DocumentSignResponse()
             {
                 ErrorCode = 10,
-                ErrorMessage = this.rm.GetString(nameof(ErrorEnum._BadUserToken), culture)
+                ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateNotFound), culture)
             };
         }
 
@@ -388,7 +388,7 @@ public class SignController : WebApiController
             R4bCertificate? cert = response.Data?.R4B?.GetCertificate?.Certificate;
             if (cert.ExpirationDate < DateTime.Now)
             {
-                certificate.CertificateStatus = CertificateStatusEnum.expired;
+                certificate.CertificateStatus = CertificateStatusEnum.Expired;
                 this.applicationContext.SaveChanges();
                 NavigationPage? currentPage = Application.Current?.MainPage as NavigationPage;
                 Certificates? mainPage = currentPage?.CurrentPage as Certificates;
@@ -399,12 +399,12 @@ public class SignController : WebApiController
                 return new DocumentSignResponse()
                 {
                     ErrorCode = 11,
-                    ErrorMessage = this.rm.GetString(nameof(ErrorEnum._CertificateIsExpired), culture)
+                    ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateIsExpired), culture)
                 };
             }
             else if (cert.State == false)
             {
-                certificate.CertificateStatus = CertificateStatusEnum.revoked;
+                certificate.CertificateStatus = CertificateStatusEnum.Invalid;
                 this.applicationContext.SaveChanges();
                 NavigationPage? currentPage = Application.Current?.MainPage as NavigationPage;
                 Certificates? mainPage = currentPage?.CurrentPage as Certificates;
@@ -415,7 +415,7 @@ public class SignController : WebApiController
                 return new DocumentSignResponse()
                 {
                     ErrorCode = 12,
-                    ErrorMessage = this.rm.GetString(nameof(ErrorEnum._CertificateIsRevoked), culture)
+                    ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateIsInvalid), culture)
                 };
             }
         }

@@ -1,10 +1,10 @@
+using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Extensions;
 using Microsoft.EntityFrameworkCore;
 using ElleVex.Localization;
 using ElleVex.Models.Additionals;
 using ElleVex.Pages.ContentViews;
 using ElleVex.Pages.ContentViews.Interfaces;
-using ElleVex.Pages.Enums;
 using ElleVex.Pages.PopUps;
 using LanleRex.Database;
 using LanleRex.Database.Models;
@@ -16,7 +16,6 @@ using LanleRex.Utils;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using static ElleVex.Pages.PopUps.PopUpEnums;
 
 namespace ElleVex.Pages;
 
@@ -58,7 +57,7 @@ public partial class Certificates : ContentPage
         CurrentView.MoveToSettings += MoveToSettings;
         CurrentView.LogoutRequested += Logout;
 
-        Content = CurrentView;
+        Content = (View)CurrentView;
 
         BlockAppearing = false;
     }
@@ -79,8 +78,8 @@ public partial class Certificates : ContentPage
                         BlockAppearing = true;
                         await CertificateSetup(currentUser);
                         break;
-                    case CertificateStatusEnum.Revoked:
-                        CurrentView.ShowMessage(CertificateErrorMessageEnum.Revoked);
+                    case CertificateStatusEnum.Invalid:
+                        CurrentView.ShowMessage(CertificateErrorMessageEnum.MainError);
                         break;
                     default:
                         CurrentView.UpdateData(currentUser.Certificate);
@@ -203,7 +202,7 @@ public partial class Certificates : ContentPage
                         await SecureStorage.Default.SetAsync(user.Certificate.CertificateSN, Convert.ToBase64String(pfxBytes));
                     }
 
-                    user.Certificate.CertificateStatus = CertificateStatusEnum.Active;
+                    user.Certificate.CertificateStatus = CertificateStatusEnum.Installed;
                     user.Certificate.UserPin = Hasher.GetMD5HexString(sign_pass.Result);
                     user.LastCertOrderPass = null;
                     dbContext.SaveChanges();
@@ -224,7 +223,7 @@ public partial class Certificates : ContentPage
             await logger.WriteLogAsync($"CertificateSetup error => {ex.Message}");
             await DisplayError(ex.Message,null);
             CurrentView.ProgressStatus(false, false);
-            CurrentView.ShowMessage(CertificateErrorMessageEnum.GeneralError);
+            CurrentView.ShowMessage(CertificateErrorMessageEnum.MainError);
         }
     }
 

@@ -6,6 +6,9 @@ namespace LanleRex.Enums
         Installed,
         Expired,
         Invalid,
-        InstalledToAnotherDevice
+        InstalledToAnotherDevice,
+        Creating,
+        Created,
+        Blocked
     }
 }

@@ -32,7 +32,7 @@ public partial class DesktopCertificates : ContentView, ICertificatesPage
 
         switch (updated_certificate.CertificateStatus)
         {
-            case CertificateStatusEnum.Active:
+            case CertificateStatusEnum.Installed:
                 certTitle.Text = rm.GetString("cert_TitleActive", culture) ?? "cert_TitleActive";
                 certDescription.IsVisible = true;
                 break;
@@ -62,7 +62,7 @@ public partial class DesktopCertificates : ContentView, ICertificatesPage
     {
         CertInfo.IsVisible = false;
 
-        if (type == LanleRex.Enums.CertificateErrorMessageEnum.AlreadyInstalled)
+        if (type == LanleRex.Enums.CertificateErrorMessageEnum.IntalledToAnotherDevice)
         {
             AlreadyInstalled.IsVisible = true;
         }

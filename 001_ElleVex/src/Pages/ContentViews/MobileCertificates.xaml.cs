@@ -27,7 +27,7 @@ public partial class MobileCertificates : ContentView, ICertificatesPage
         var resourcesManager = LocalizationResourceManager.Instance.GetResourceManager();
         var culture = LocalizationResourceManager.Instance.GetCurrentCulture();
         switch (updated_certificate.CertificateStatus) {
-            case CertificateStatusEnum.Active:
+            case CertificateStatusEnum.Installed:
                 certTitle.Text = resourcesManager.GetString("cert_TitleActive", culture) ?? "cert_TitleActive";
                 certDescription.IsVisible = true;
                 break;
@@ -52,7 +52,7 @@ public partial class MobileCertificates : ContentView, ICertificatesPage
     }
     public void ShowMessage(CertificateErrorMessageEnum type) {
         CertInfo.IsVisible = false;
-        if (type == CertificateErrorMessageEnum.AlreadyInstalled)
+        if (type == CertificateErrorMessageEnum.IntalledToAnotherDevice)
             AlreadyInstalled.IsVisible = true;
         else
             MainError.IsVisible = true;

@@ -15,7 +15,7 @@ public partial class CertificateInformation : Popup<CertificateInformationResult
         IssuedBy.Text = certificate.IssuedBy;
         CertificateStatus.Text = certificate.CertificateStatus.ToString();
         CertificateStatus.TextColor = Color.Parse(certificate.Color);
-        if (!certificate.CertificateStatus.Equals(CertificateStatusEnum.Active))
+        if (!certificate.CertificateStatus.Equals(CertificateStatusEnum.Installed))
         {
             InstallBtn.IsVisible = false;
         }
@@ -25,7 +25,7 @@ public partial class CertificateInformation : Popup<CertificateInformationResult
     {
         CloseAsync(new CertificateInformationResult()
         {
-            Action = CertificateActionEnum.Cancel
+            Action = CertificateActionEnum.None
         });
     }
 
@@ -56,7 +56,7 @@ public partial class CertificateInformation : Popup<CertificateInformationResult
 
         CloseAsync(new CertificateInformationResult()
         {
-            Action = CertificateActionEnum.Cancel
+            Action = CertificateActionEnum.None
         });
     }
 }

@@ -1,10 +1,8 @@
 namespace LanleRex.Database.Models
 {
-    public class Config
+    public partial class Config
     {
         public int ID { get; set; }
-        public string CertServiceURI { get; set; }
-        public string R4BFrontURI { get; set; }
         public string EmailTo { get; set; }
         public string EmailHost { get; set; }
         public int EmailHostPort { get; set; }

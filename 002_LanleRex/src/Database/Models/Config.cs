@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 namespace LanleRex.Database.Models
 {
     [Table("Config")]
-    public class Config
+    public partial class Config
     {
         public int ConfigID { get; set; }
         public string? R4BHost { get; set; }

@@ -1,7 +1,5 @@
-using CommunityToolkit.Maui.Behaviors;
 using LanleRex.Database.Models;
 using LanleRex.Enums;
-using LanleRex.Model;
 using LanleRex;
 using Microsoft.Maui.Controls;
 using System;
