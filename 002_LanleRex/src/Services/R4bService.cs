@@ -10,7 +10,7 @@ namespace LanleRex.Services
 {
     public class R4bService : IR4bService
     {
-        public string R4BApiURI => "https://signing-api.example";
+        public string R4BApiURI => Environment.GetEnvironmentVariable("ELLEVEX_R4B_API_URI") ?? "https://signing-api.example";
 
         private HttpClient _client;
         private readonly ILogger logger;

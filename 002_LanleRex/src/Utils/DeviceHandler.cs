@@ -16,7 +16,7 @@ namespace LanleRex.Utils
                 try
                 {
                     // Fetch public IP
-                    return await client.GetStringAsync("https://api64.ipify.org");
+                    return await client.GetStringAsync(Environment.GetEnvironmentVariable("ELLEVEX_PUBLIC_IP_URI") ?? "https://api64.ipify.org");
                 }
                 catch (Exception)
                 {

@@ -1,0 +1,26 @@
+using System.Globalization;
+using ElleVex.Localization;
+using ElleVex.Pages;
+
+namespace ElleVex.Tests;
+
+[Collection("app")]
+public class StartTests(AppFixture app)
+{
+    [Fact]
+    public async Task StartShowsLoginPageAndItsTextsFollowTheCulture()
+    {
+        var login = await app.WaitFor(() => app.CurrentPage as LoginPage);
+        var rm = LocalizationResourceManager.Instance.GetResourceManager();
+
+        foreach (var culture in new[] { "ru", "en", "md" })
+        {
+            await app.Host.OnUi(() => LocalizationResourceManager.Instance.SetCulture(new CultureInfo(culture)));
+            var expected = rm.GetString("login_button", new CultureInfo(culture));
+            var texts = await app.Host.OnUi(() => Task.FromResult(AppFixture.All<Button>(login).Select(b => b.Text).ToList()));
+            Assert.Contains(expected, texts);
+        }
+
+        Assert.NotEqual(rm.GetString("login_button", new CultureInfo("ru")), rm.GetString("login_button", new CultureInfo("en")));
+    }
+}
