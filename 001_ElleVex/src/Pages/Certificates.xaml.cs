@@ -81,6 +81,9 @@ public partial class Certificates : ContentPage
                     case CertificateStatusEnum.Invalid:
                         CurrentView.ShowMessage(CertificateErrorMessageEnum.MainError);
                         break;
+                    case CertificateStatusEnum.InstalledToAnotherDevice:
+                        CurrentView.ShowMessage(CertificateErrorMessageEnum.IntalledToAnotherDevice);
+                        break;
                     default:
                         CurrentView.UpdateData(currentUser.Certificate);
                         break;
@@ -252,7 +255,7 @@ public partial class Certificates : ContentPage
                 CurrentView.UpdateData(user.Certificate);
                 return false;
             }
-            else if (response.ErrorCode != 0) {
+            else if (response.ErrorCode != 0 && response.ErrorCode != 3) {
                 throw new Exception(response.ErrorText);
             }
 

@@ -111,6 +111,7 @@ public partial class LoginPage : ContentPage
                         R4bToken = userData.TokenValue,
                         PasswordHash = Hasher.GetMD5HexString(new_password),
                         PrivateKey = userInfo?.PrivateKey,
+                        LastCulture = LocalizationResourceManager.Instance.GetCurrentCulture().Name,
                     });
                 }
                 else

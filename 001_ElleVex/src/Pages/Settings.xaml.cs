@@ -61,7 +61,7 @@ public partial class Settings : ContentPage
                 break;
         }
 
-        if (CultureInfo.CurrentCulture.Name != code)
+        if (LocalizationResourceManager.Instance.GetCurrentCulture().Name != code)
         {
             LocalizationResourceManager.Instance.SetCulture(new CultureInfo(code));
         }
