@@ -54,7 +54,11 @@ public sealed class PlatformHost
         var context = new MauiContext(services);
 
         App = (Application)services.GetRequiredService<IApplication>();
-        App.PageAppearing += (_, page) => Console.WriteLine($"[page] {page.GetType().Name} shown");
+        App.PageAppearing += (_, page) =>
+        {
+            Console.WriteLine($"[page] {page.GetType().Name} shown");
+            page.Handler ??= new PageHandler(context, page);
+        };
         App.Handler = new PlainHandler<IApplication>(context, App, "Terminate",
             (_, _) => { Console.WriteLine("[app] quit"); Quit.TrySetResult(); });
 
@@ -74,6 +78,10 @@ public sealed class PlatformHost
         if (Window.Page is { } page)
             page.Handler = new PageHandler(context, page);
     }
+
+    /// <summary>Makes the device report another platform, as when the app runs on the desktop or on Android.</summary>
+    public static void UsePlatform(DevicePlatform platform) =>
+        Essentials.Plug(typeof(DeviceInfo), "SetCurrent", new DeviceInfoStandIn(platform));
 
     /// <summary>Runs work on the UI thread and waits for it.</summary>
     public Task<T> OnUi<T>(Func<Task<T>> work) => Ui.InvokeAsync(work);

@@ -2,6 +2,10 @@
 using System.Runtime.InteropServices;
 using OutsideServers;
 
+var stop = new TaskCompletionSource();
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
+using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.TrySetResult(); });
+
 var settings = StandInSettings.FromEnvironment();
 settings.Log = line => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {line}");
 
@@ -19,8 +23,5 @@ foreach (var line in servers.EnvironmentLines)
     Console.WriteLine("  " + line);
 Console.WriteLine("Ctrl+C stops.");
 
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.TrySetResult(); });
 await stop.Task;
 Console.WriteLine("Stopping.");

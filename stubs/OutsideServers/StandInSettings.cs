@@ -28,8 +28,8 @@ public sealed class StandInSettings
     /// <summary>The config's EmailTo (STUB_SUPPORT_EMAIL).</summary>
     public string SupportEmail { get; set; } = "support@stand-in.test";
     /// <summary>SMTP STARTTLS certificate and key, PEM (STUB_SMTP_CERT, STUB_SMTP_KEY).</summary>
-    public string SmtpCertFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "localhost-cert.pem");
-    public string SmtpKeyFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "localhost-key.pem");
+    public string SmtpCertFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "localhost.pem");
+    public string SmtpKeyFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "localhost.key");
     /// <summary>Lifetime of an R4B token (STUB_TOKEN_MINUTES).</summary>
     public TimeSpan TokenLifetime { get; set; } = TimeSpan.FromMinutes(30);
     /// <summary>Where the stand-ins report what they do; null for silence.</summary>
