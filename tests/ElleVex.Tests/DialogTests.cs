@@ -103,6 +103,48 @@ public class DialogTests(AppFixture app)
     }
 
     [Fact]
+    public async Task SendLogsOnAndroidMailsTodaysLogAndSaysSo()
+    {
+        MauiPlatform.PlatformHost.UsePlatform(Microsoft.Maui.Devices.DevicePlatform.Android);
+        var console = new StringWriter();
+        var output = Console.Out;
+        Console.SetOut(console);
+        try
+        {
+            async Task<ElleVex.Pages.Settings> SendLogs(Action<LanleRex.Database.Models.Config> change)
+            {
+                var page = await app.SignInWithCertificate("demo");
+                using (var db = new LanleRex.Database.ApplicationContext())
+                {
+                    change(db.Config.Single());
+                    db.SaveChanges();
+                }
+                await app.Host.OnUi(() => Click(page, Text("settings")));
+                var settings = await app.WaitFor(() => app.CurrentPage as ElleVex.Pages.Settings);
+                Assert.True(AppFixture.Named<Grid>(settings, "LogsSection").IsVisible);
+                await app.Host.OnUi(() => Click(settings, Text("send_logs")));
+                return settings;
+            }
+
+            await SendLogs(config => config.EmailHostPort = 1);
+            await app.WaitUntil(() => console.ToString().Contains("[toast] An error occurs while log sending"));
+
+            var mails = app.Servers.ReceivedMails().Count;
+            await new LoggerService(new LanleRex.Database.ApplicationContext()).WriteLogAsync("for support");
+            var settings = await SendLogs(_ => { });
+            await app.WaitUntil(() => console.ToString().Contains("[toast] Logs was sent successfully"));
+            var mail = File.ReadAllText(app.Servers.ReceivedMails().Skip(mails).Single());
+            Assert.Contains($"{DateTime.Now:yyyy-MM-dd}.txt", mail);
+            await app.Host.OnUi(() => settings.Navigation.PopAsync());
+        }
+        finally
+        {
+            Console.SetOut(output);
+            MauiPlatform.PlatformHost.UsePlatform(Microsoft.Maui.Devices.DevicePlatform.WinUI);
+        }
+    }
+
+    [Fact]
     public async Task LoggerWritesTodaysFileAndClearsOlderOnes()
     {
         var folder = Path.Combine(Environment.CurrentDirectory, "logs");
