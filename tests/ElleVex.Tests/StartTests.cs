@@ -1,6 +1,9 @@
 using System.Globalization;
 using ElleVex.Localization;
 using ElleVex.Pages;
+using LanleRex.Database;
+using Microsoft.Data.Sqlite;
+using Microsoft.Maui.Storage;
 
 namespace ElleVex.Tests;
 
@@ -22,5 +25,19 @@ public class StartTests(AppFixture app)
         }
 
         Assert.NotEqual(rm.GetString("login_button", new CultureInfo("ru")), rm.GetString("login_button", new CultureInfo("en")));
+    }
+
+    [Fact]
+    public async Task TheDatabaseOpensOnlyWithTheKeyKeptInSecureStorage()
+    {
+        using (var db = new ApplicationContext())
+            Assert.True(db.Config.Count() >= 0);
+        Assert.False(string.IsNullOrEmpty(await SecureStorage.Default.GetAsync("db_pass")));
+
+        using var connection = new SqliteConnection($"Data Source={Environment.CurrentDirectory}/database\\user.db");
+        connection.Open();
+        var count = connection.CreateCommand();
+        count.CommandText = "SELECT count(*) FROM sqlite_master";
+        Assert.Contains("not a database", Assert.Throws<SqliteException>(() => count.ExecuteScalar()).Message);
     }
 }
