@@ -34,7 +34,11 @@ public class SignTests(AppFixture app)
         await app.Host.OnUi(() =>
         {
             if (pin == null)
+            {
+                AppFixture.Named<Button>(popup, "btnOK").SendClicked();
+                Assert.Equal(Colors.Red, AppFixture.Named<Entry>(popup, "certPass").PlaceholderColor);
                 AppFixture.Click(popup, "X");
+            }
             else
             {
                 AppFixture.Named<Entry>(popup, "certPass").Text = pin;
