@@ -30,8 +30,6 @@ public sealed class UiDispatcher : SynchronizationContext, IDispatcher, IDispatc
 
     public override void Post(SendOrPostCallback d, object? state) => queue.Add(() => d(state));
 
-    public override void Send(SendOrPostCallback d, object? state) => InvokeAsync(() => d(state)).GetAwaiter().GetResult();
-
     public bool Dispatch(Action action)
     {
         queue.Add(action);

@@ -50,8 +50,6 @@ sealed class CertificateServiceApi(Records records, Action<string> log)
                 return new CertResponse { Id = d.Id, Message = records.Status(order) };
 
             case "CertificateSignRequest":
-                if (string.IsNullOrWhiteSpace(d.CSR))
-                    return Error(d.Id, 5, "The CSR is missing.");
                 if (!string.Equals(d.CheckSum, Hasher.GetMD5HexString(d.CSR), StringComparison.OrdinalIgnoreCase))
                     return Error(d.Id, 3, "The CheckSum does not match the CSR.");
                 CertificateRequest csr;
@@ -59,8 +57,6 @@ sealed class CertificateServiceApi(Records records, Action<string> log)
                 {
                     csr = CertificateRequest.LoadSigningRequestPem(d.CSR, HashAlgorithmName.SHA256,
                         CertificateRequestLoadOptions.Default, RSASignaturePadding.Pkcs1);
-                    if (csr.PublicKey.GetRSAPublicKey() == null)
-                        return Error(d.Id, 5, "The CSR's key is not RSA.");
                 }
                 catch (CryptographicException e)
                 {

@@ -23,26 +23,15 @@ public sealed class FrontSignRequest
     public bool BadEncryptedKeys { get; set; }
     /// <summary>Another UserID header value (e.g. another user's id).</summary>
     public string SendUserID { get; set; }
-    /// <summary>Overrides the settings' AppSignUri.</summary>
-    public string AppSignUri { get; set; }
 }
 
 public sealed class FrontSignResult
 {
-    public int StatusCode { get; set; }
     /// <summary>Null when the answer had no HMAC_Signature header (a plain JSON answer).</summary>
     public bool? HmacVerified { get; set; }
     /// <summary>The app's JSON answer, decrypted when it was encrypted.</summary>
     public JsonElement? Response { get; set; }
-    public string RawBody { get; set; }
     public string Error { get; set; }
-}
-
-public sealed class FrontVerifyRequest
-{
-    public int UserID { get; set; }
-    public List<string> Documents { get; set; } = new();
-    public List<string> Signatures { get; set; } = new();
 }
 
 sealed class Front(Records records, StandInSettings settings)
@@ -62,7 +51,7 @@ sealed class Front(Records records, StandInSettings settings)
         byte[] aesKey = RandomNumberGenerator.GetBytes(32), aesIv = RandomNumberGenerator.GetBytes(16), hmacKey = RandomNumberGenerator.GetBytes(32);
         string body = HttpSecurity.EncryptAES(JsonSerializer.Serialize(new { DataToSign = r.Documents ?? new() }), aesKey, aesIv);
 
-        var message = new HttpRequestMessage(HttpMethod.Post, r.AppSignUri ?? settings.AppSignUri)
+        var message = new HttpRequestMessage(HttpMethod.Post, settings.AppSignUri)
         {
             Content = new StringContent(body, Encoding.UTF8, "text/plain")
         };
@@ -86,7 +75,7 @@ sealed class Front(Records records, StandInSettings settings)
 
         using var answer = await Http.SendAsync(message, ct);
         string text = await answer.Content.ReadAsStringAsync(ct);
-        var result = new FrontSignResult { StatusCode = (int)answer.StatusCode, RawBody = text };
+        var result = new FrontSignResult();
         if (answer.Headers.TryGetValues("HMAC_Signature", out var values))
         {
             result.HmacVerified = HttpSecurity.VerifyHmac(text, values.First(), hmacKey);
@@ -138,20 +127,6 @@ sealed class Front(Records records, StandInSettings settings)
         try { result = await SignAsync(request, ctx.RequestAborted); }
         catch (HttpRequestException e) { await Problem(ctx, 502, "The app's /sign cannot be reached: " + e.Message); return; }
         await Json(ctx, 200, result);
-    }
-
-    public async Task VerifyEndpointAsync(HttpContext ctx)
-    {
-        FrontVerifyRequest request;
-        try { request = await JsonSerializer.DeserializeAsync<FrontVerifyRequest>(ctx.Request.Body, Loose, ctx.RequestAborted); }
-        catch (JsonException e) { await Problem(ctx, 400, e.Message); return; }
-        if (request == null || records.UserById(request.UserID) == null)
-        {
-            await Problem(ctx, 404, $"Unknown UserID {request?.UserID}.");
-            return;
-        }
-        var valid = request.Documents.Select((doc, i) => i < request.Signatures.Count && Verify(request.UserID, doc, request.Signatures[i])).ToList();
-        await Json(ctx, 200, new { Valid = valid });
     }
 
     static Task Problem(HttpContext ctx, int status, string message) => Json(ctx, status, new { Error = message });

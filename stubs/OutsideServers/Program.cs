@@ -13,7 +13,7 @@ await using var servers = await StandInServers.StartAsync(settings);
 
 Console.WriteLine($"R4B API             {servers.R4bApiUri}");
 Console.WriteLine($"Certificate service {servers.CertServiceUri}");
-Console.WriteLine($"R4B front           {servers.FrontUri}  (GET /ip, POST /front/sign, POST /front/verify)");
+Console.WriteLine($"R4B front           {servers.FrontUri}  (GET /ip, POST /front/sign)");
 Console.WriteLine($"Public-IP echo      {servers.PublicIpUri}");
 Console.WriteLine($"SMTP                localhost:{servers.SmtpPort}  (login {settings.SmtpUser}, mail in {servers.MailDir})");
 Console.WriteLine($"App's /sign         {settings.AppSignUri}");

@@ -2,7 +2,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Xml.Serialization;
-using ElleVex.Models.Additionals;
 using LanleRex.Database.Models;
 using LanleRex.Models.R4B;
 using LanleRex.Utils;
@@ -22,10 +21,7 @@ sealed class R4bApi(Records records, Func<Config> config, Action<string> log)
         ["BadRequest"] = ["The request is malformed or names no known action.", "Некорректный запрос или неизвестное действие.", "Cererea este incorectă sau acțiunea este necunoscută."],
         ["BadToken"] = ["The session token is invalid or has expired.", "Токен сессии недействителен или истёк.", "Tokenul sesiunii este invalid sau a expirat."],
         ["WrongOldPassword"] = ["The old password is incorrect.", "Старый пароль указан неверно.", "Parola veche este incorectă."],
-        ["BadNewPassword"] = ["The new password is not valid.", "Новый пароль недопустим.", "Parola nouă nu este validă."],
-        ["BadOrderPassword"] = ["The order password is missing.", "Не указан пароль заказа.", "Parola comenzii lipsește."],
         ["CertNotFound"] = ["The certificate was not found.", "Сертификат не найден.", "Certificatul nu a fost găsit."],
-        ["BadDeviceInfo"] = ["The device information is not valid.", "Неверные данные об устройстве.", "Informațiile despre dispozitiv nu sunt valide."],
         ["NotConfirmed"] = ["The certificate order has not been confirmed yet.", "Заказ сертификата ещё не подтверждён.", "Comanda certificatului nu a fost încă confirmată."],
         ["Revoked"] = ["The certificate has been revoked.", "Сертификат отозван.", "Certificatul a fost revocat."],
         ["OrderExists"] = ["An open order with this password already exists.", "Открытый заказ с этим паролем уже существует.", "Există deja o comandă deschisă cu această parolă."],
@@ -90,12 +86,9 @@ sealed class R4bApi(Records records, Func<Config> config, Action<string> log)
         return (action switch
         {
             "GetUserCertificates" => Ok(new R4B { GetUserCertificates = new UserCertificates { Certificates = records.Certificates(user) } }),
-            "ChangePassword" => records.ChangePassword(user, a.ChangePassword.OldPasswordHash, a.ChangePassword.NewPasswordHash) switch
-            {
-                0 => Ok(new R4B()),
-                4 => Fail(culture, 4, "WrongOldPassword"),
-                var code => Fail(culture, code, "BadNewPassword"),
-            },
+            "ChangePassword" => records.ChangePassword(user, a.ChangePassword.OldPasswordHash, a.ChangePassword.NewPasswordHash)
+                ? Ok(new R4B())
+                : Fail(culture, 4, "WrongOldPassword"),
             "AssignDeviceToCertificate" => Assign(user, cert.AssignDeviceToCertificate, culture),
             "GetCertificate" => records.Certificate(user, cert.GetCertificate.ID) is { } c
                 ? Ok(new R4B { GetCertificate = new GetCertificateResponse { Certificate = c } })
@@ -127,15 +120,6 @@ sealed class R4bApi(Records records, Func<Config> config, Action<string> log)
 
     R4BResponse Assign(StandInUser user, AssignDeviceToCertificate assign, string culture)
     {
-        try
-        {
-            if (JsonSerializer.Deserialize<DeviceInformation>(Hasher.Base64Decode(assign.InstalledBy)) == null)
-                return Fail(culture, 41, "BadDeviceInfo");
-        }
-        catch (Exception e) when (e is FormatException or JsonException or ArgumentNullException)
-        {
-            return Fail(culture, 41, "BadDeviceInfo");
-        }
         return records.AssignDevice(user, assign.ID, assign.InstalledBy) switch
         {
             0 => Ok(new R4B()),
@@ -147,8 +131,6 @@ sealed class R4bApi(Records records, Func<Config> config, Action<string> log)
 
     R4BResponse CreateOrder(StandInUser user, string password, string culture)
     {
-        if (string.IsNullOrWhiteSpace(password))
-            return Fail(culture, 5, "BadOrderPassword");
         var (order, existed) = records.CreateOrder(user, password);
         var data = new R4B { CreateOrder = new CreateOrderResponse { PosCode = order.PosCode, GlobalSecretKey = order.SecretKey } };
         return existed ? Fail(culture, 111, "OrderExists", data) : Ok(data);

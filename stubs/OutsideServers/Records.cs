@@ -51,7 +51,7 @@ sealed class Records
     readonly List<IssuedCertificate> issued = new();
     readonly Dictionary<string, RSA> keys = new();
     readonly string dataDir;
-    readonly TimeSpan tokenLifetime;
+    static readonly TimeSpan TokenLifetime = TimeSpan.FromMinutes(30);
     int nextCertificateId = 1001;
 
     public X509Certificate2 Ca { get; }
@@ -64,7 +64,6 @@ sealed class Records
             u.PasswordHash = Hasher.GetMD5HexString(u.Password);
         dataDir = Path.GetFullPath(settings.DataDir);
         Directory.CreateDirectory(Path.Combine(dataDir, "keys"));
-        tokenLifetime = settings.TokenLifetime;
         Ca = LoadOrCreateCa();
     }
 
@@ -96,7 +95,7 @@ sealed class Records
         var s = new Session
         {
             Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant(),
-            User = user, Created = now, Expires = now + tokenLifetime
+            User = user, Created = now, Expires = now + TokenLifetime
         };
         sessions[s.Token] = s;
         return s;
@@ -137,16 +136,15 @@ sealed class Records
                 s.Ended = true;
     }
 
-    /// <summary>0, 4 (old hash wrong) or 5 (new hash empty).</summary>
-    public int ChangePassword(StandInUser user, string oldHash, string newHash)
+    /// <summary>False when the old hash is wrong.</summary>
+    public bool ChangePassword(StandInUser user, string oldHash, string newHash)
     {
         lock (sync)
         {
-            if (!string.Equals(user.PasswordHash, oldHash, StringComparison.OrdinalIgnoreCase)) return 4;
-            if (string.IsNullOrWhiteSpace(newHash)) return 5;
-            user.PasswordHash = newHash.Trim().ToLowerInvariant();
+            if (!string.Equals(user.PasswordHash, oldHash, StringComparison.OrdinalIgnoreCase)) return false;
+            user.PasswordHash = newHash.ToLowerInvariant();
             user.IsAuth = true;
-            return 0;
+            return true;
         }
     }
 

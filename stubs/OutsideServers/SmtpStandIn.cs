@@ -10,7 +10,6 @@ namespace OutsideServers;
 
 sealed class SmtpStandIn : IAsyncDisposable
 {
-    const int MaxMessage = 50 * 1024 * 1024;
     readonly List<TcpListener> listeners = new();
     readonly CancellationTokenSource stop = new();
     readonly X509Certificate2 certificate;
@@ -24,42 +23,26 @@ sealed class SmtpStandIn : IAsyncDisposable
     {
         this.settings = settings;
         mailDir = Path.GetFullPath(settings.MailDir);
-        using var pem = X509Certificate2.CreateFromPemFile(settings.SmtpCertFile, settings.SmtpKeyFile);
+        using var pem = X509Certificate2.CreateFromPemFile(Path.Combine(AppContext.BaseDirectory, "localhost.pem"),
+            Path.Combine(AppContext.BaseDirectory, "localhost.key"));
         certificate = X509CertificateLoader.LoadPkcs12(pem.Export(X509ContentType.Pkcs12), null);
     }
 
+    /// <summary>Listens on 127.0.0.1 and, on the same port, ::1.</summary>
     public static SmtpStandIn Start(StandInSettings settings)
     {
         var smtp = new SmtpStandIn(settings);
-        for (int attempt = 0; ; attempt++)
+        var v4 = new TcpListener(IPAddress.Loopback, settings.SmtpPort);
+        v4.Start();
+        smtp.Port = ((IPEndPoint)v4.LocalEndpoint).Port;
+        var v6 = new TcpListener(IPAddress.IPv6Loopback, smtp.Port);
+        v6.Start();
+        foreach (var listener in new[] { v4, v6 })
         {
-            var v4 = new TcpListener(IPAddress.Loopback, settings.SmtpPort);
-            v4.Start();
-            int port = ((IPEndPoint)v4.LocalEndpoint).Port;
-            var v6 = new TcpListener(IPAddress.IPv6Loopback, port);
-            try { v6.Start(); }
-            catch (SocketException e) when (e.SocketErrorCode is SocketError.AddressFamilyNotSupported or SocketError.AddressNotAvailable)
-            {
-                v6 = null; // no IPv6 here
-            }
-            catch (SocketException) when (settings.SmtpPort == 0 && attempt < 10)
-            {
-                v4.Stop(); // the port is taken on ::1: try another
-                continue;
-            }
-            catch
-            {
-                v4.Stop();
-                throw;
-            }
-            smtp.Port = port;
-            foreach (var l in new[] { v4, v6 }.Where(l => l != null))
-            {
-                smtp.listeners.Add(l);
-                _ = smtp.AcceptLoop(l);
-            }
-            return smtp;
+            smtp.listeners.Add(listener);
+            _ = smtp.AcceptLoop(listener);
         }
+        return smtp;
     }
 
     async Task AcceptLoop(TcpListener listener)
@@ -73,10 +56,7 @@ sealed class SmtpStandIn : IAsyncDisposable
             {
                 using (client)
                     try { await Converse(client.GetStream()); }
-                    catch (Exception e) when (e is IOException or SocketException or OperationCanceledException or System.Security.Authentication.AuthenticationException)
-                    {
-                        settings.Log?.Invoke("SMTP connection dropped: " + e.Message);
-                    }
+                    catch (Exception e) { settings.Log?.Invoke("SMTP connection dropped: " + e.Message); }
             });
         }
     }
@@ -84,7 +64,7 @@ sealed class SmtpStandIn : IAsyncDisposable
     async Task Converse(Stream stream)
     {
         var io = new LineIO(stream);
-        bool tls = false, greeted = false, authenticated = false;
+        bool tls = false, authenticated = false;
         string from = null;
         var recipients = new List<string>();
         await io.Send("220 localhost ESMTP stand-in ready");
@@ -95,44 +75,29 @@ sealed class SmtpStandIn : IAsyncDisposable
             switch (verb)
             {
                 case "EHLO":
-                    greeted = true; from = null; recipients.Clear();
-                    await io.Send("250-localhost greets " + arg, "250-SIZE " + MaxMessage, "250-8BITMIME",
-                        tls ? "250 AUTH PLAIN LOGIN" : "250 STARTTLS");
-                    break;
-                case "HELO":
-                    greeted = true; from = null; recipients.Clear();
-                    await io.Send("250 localhost");
+                    await io.Send("250-localhost greets " + arg, tls ? "250 AUTH PLAIN LOGIN" : "250 STARTTLS");
                     break;
                 case "STARTTLS":
-                    if (tls) { await io.Send("503 5.5.1 TLS already active"); break; }
                     await io.Send("220 2.0.0 Ready to start TLS");
                     var ssl = new SslStream(stream);
                     await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = certificate }, stop.Token);
-                    stream = ssl; io = new LineIO(ssl);
-                    tls = true; greeted = false; authenticated = false; from = null; recipients.Clear();
+                    io = new LineIO(ssl);
+                    tls = true;
                     break;
                 case "AUTH":
-                    if (!tls) await io.Send("530 5.7.0 Must issue a STARTTLS command first");
-                    else if (!greeted) await io.Send("503 5.5.1 Send EHLO first");
-                    else if (authenticated) await io.Send("503 5.5.1 Already authenticated");
-                    else if (await Authenticate(io, arg) is { } reply)
-                    {
-                        authenticated = reply.StartsWith("235");
-                        await io.Send(reply);
-                    }
-                    else return;
+                    if (!tls) { await io.Send("530 5.7.0 Must issue a STARTTLS command first"); break; }
+                    authenticated = await Authenticate(io, arg);
+                    await io.Send(authenticated ? "235 2.7.0 Authentication successful" : "535 5.7.8 Authentication credentials invalid");
                     break;
                 case "MAIL":
                     var m = Regex.Match(arg, @"^FROM:\s*<([^>]*)>", RegexOptions.IgnoreCase);
                     if (!authenticated) await io.Send("530 5.7.0 Authentication required");
-                    else if (from != null) await io.Send("503 5.5.1 Sender already given");
                     else if (!m.Success) await io.Send("501 5.5.4 Syntax: MAIL FROM:<address>");
-                    else { from = m.Groups[1].Value; await io.Send("250 2.1.0 Ok"); }
+                    else { from = m.Groups[1].Value; recipients.Clear(); await io.Send("250 2.1.0 Ok"); }
                     break;
                 case "RCPT":
                     var r = Regex.Match(arg, @"^TO:\s*<([^>]+)>", RegexOptions.IgnoreCase);
-                    if (from == null) await io.Send("503 5.5.1 Need MAIL first");
-                    else if (!r.Success) await io.Send("501 5.5.4 Syntax: RCPT TO:<address>");
+                    if (from == null || !r.Success) await io.Send("503 5.5.1 Need MAIL FROM and RCPT TO:<address>");
                     else { recipients.Add(r.Groups[1].Value); await io.Send("250 2.1.5 Ok"); }
                     break;
                 case "DATA":
@@ -140,12 +105,13 @@ sealed class SmtpStandIn : IAsyncDisposable
                     await io.Send("354 End data with <CR><LF>.<CR><LF>");
                     var message = await ReadMessage(io);
                     if (message == null) return;
-                    if (message.Length > MaxMessage) await io.Send("552 5.3.4 Message too big");
-                    else await io.Send("250 2.0.0 Ok: queued as " + Save(from, recipients, message));
-                    from = null; recipients.Clear();
+                    await io.Send("250 2.0.0 Ok: queued as " + Save(from, recipients, message));
+                    from = null;
+                    recipients.Clear();
                     break;
                 case "RSET":
-                    from = null; recipients.Clear();
+                    from = null;
+                    recipients.Clear();
                     await io.Send("250 2.0.0 Ok");
                     break;
                 case "NOOP":
@@ -161,43 +127,33 @@ sealed class SmtpStandIn : IAsyncDisposable
         }
     }
 
-    /// <summary>The reply to AUTH, or null when the client went away.</summary>
-    async Task<string> Authenticate(LineIO io, string arg)
+    /// <summary>Reads the credentials of AUTH PLAIN or AUTH LOGIN and checks them against the configured sender.</summary>
+    async Task<bool> Authenticate(LineIO io, string arg)
     {
         string[] parts = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
         string mechanism = parts.Length > 0 ? parts[0].ToUpperInvariant() : "", initial = parts.Length > 1 ? parts[1] : null;
-        string user, password;
+        string user = null, password = null;
         try
         {
             if (mechanism == "PLAIN")
             {
-                string response = initial ?? await Challenge(io, "");
-                if (response == null) return null;
-                if (response == "*") return "501 5.0.0 Authentication cancelled";
-                string[] fields = Encoding.UTF8.GetString(Convert.FromBase64String(response)).Split('\0');
-                if (fields.Length != 3) return "501 5.5.2 Malformed PLAIN response";
-                (user, password) = (fields[1], fields[2]);
+                string[] fields = Decode(initial ?? await Challenge(io, "")).Split('\0');
+                if (fields.Length == 3)
+                    (user, password) = (fields[1], fields[2]);
             }
             else if (mechanism == "LOGIN")
             {
-                string u = initial ?? await Challenge(io, "VXNlcm5hbWU6"); // "Username:"
-                if (u == null) return null;
-                if (u == "*") return "501 5.0.0 Authentication cancelled";
-                string p = await Challenge(io, "UGFzc3dvcmQ6"); // "Password:"
-                if (p == null) return null;
-                if (p == "*") return "501 5.0.0 Authentication cancelled";
-                (user, password) = (Encoding.UTF8.GetString(Convert.FromBase64String(u)), Encoding.UTF8.GetString(Convert.FromBase64String(p)));
+                user = Decode(initial ?? await Challenge(io, "VXNlcm5hbWU6")); // "Username:"
+                password = Decode(await Challenge(io, "UGFzc3dvcmQ6")); // "Password:"
             }
-            else return "504 5.5.4 Unrecognized authentication type";
         }
-        catch (FormatException)
-        {
-            return "501 5.5.2 Cannot decode the response";
-        }
+        catch (FormatException) { }
         bool ok = string.Equals(user, settings.SmtpUser, StringComparison.OrdinalIgnoreCase) && password == settings.SmtpPassword;
         settings.Log?.Invoke($"SMTP AUTH {mechanism} {user}: {(ok ? "accepted" : "refused")}");
-        return ok ? "235 2.7.0 Authentication successful" : "535 5.7.8 Authentication credentials invalid";
+        return ok;
     }
+
+    static string Decode(string base64) => Encoding.UTF8.GetString(Convert.FromBase64String(base64 ?? ""));
 
     static async Task<string> Challenge(LineIO io, string text)
     {
@@ -212,12 +168,9 @@ sealed class SmtpStandIn : IAsyncDisposable
         while (await io.ReadLineBytes() is { } line)
         {
             if (line is [(byte)'.']) return message.ToArray();
-            if (message.Length <= MaxMessage)
-            {
-                int skip = line.Length > 0 && line[0] == '.' ? 1 : 0;
-                message.Write(line, skip, line.Length - skip);
-                message.Write("\r\n"u8);
-            }
+            int skip = line.Length > 0 && line[0] == '.' ? 1 : 0;
+            message.Write(line, skip, line.Length - skip);
+            message.Write("\r\n"u8);
         }
         return null;
     }
@@ -228,13 +181,7 @@ sealed class SmtpStandIn : IAsyncDisposable
         string name = $"{DateTime.UtcNow:yyyyMMdd-HHmmss-fff}-{Interlocked.Increment(ref received):D4}.eml";
         var trace = new StringBuilder($"Return-Path: <{from}>\r\n");
         foreach (var r in recipients) trace.Append($"Delivered-To: {r}\r\n");
-        string temp = Path.Combine(mailDir, name + ".part");
-        using (var file = File.Create(temp))
-        {
-            file.Write(Encoding.UTF8.GetBytes(trace.ToString()));
-            file.Write(message);
-        }
-        File.Move(temp, Path.Combine(mailDir, name)); // readers never see half a message
+        File.WriteAllBytes(Path.Combine(mailDir, name), [.. Encoding.UTF8.GetBytes(trace.ToString()), .. message]);
         settings.Log?.Invoke($"SMTP mail from {from} to {string.Join(", ", recipients)} saved as {name}");
         return name;
     }
@@ -268,7 +215,6 @@ sealed class SmtpStandIn : IAsyncDisposable
                 {
                     line.Write(buffer, pos, len - pos);
                     pos = len;
-                    if (line.Length > 1024 * 1024) throw new IOException("Line too long.");
                     continue;
                 }
                 line.Write(buffer, pos, end - pos);

@@ -1,7 +1,6 @@
 // Stands in for all of the app's outside parties at once (R4B API, certificate service, R4B front, public-IP echo, SMTP) on loopback.
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ElleVex.Models.Additionals;
 using LanleRex.Database.Models;
@@ -31,12 +30,9 @@ public sealed class StandInServers : IAsyncDisposable
     public string CertServiceUri { get; private set; }
     public string FrontUri { get; private set; }
     public string PublicIpUri { get; private set; }
-    public string SmtpHost => "localhost";
     public int SmtpPort => smtp.Port;
     public string MailDir => Path.GetFullPath(Settings.MailDir);
     public string DataDir => records.DataDir;
-    /// <summary>The CA that issues the users' certificates (public part).</summary>
-    public X509Certificate2 CaCertificate => X509CertificateLoader.LoadCertificate(records.Ca.RawData);
 
     /// <summary>The environment the app needs to use these stand-ins.</summary>
     public IReadOnlyList<string> EnvironmentLines =>
@@ -80,7 +76,6 @@ public sealed class StandInServers : IAsyncDisposable
         {
             app.MapGet("/ip", (HttpContext ctx) => Text(ctx, 200, Front.RemoteAddress(ctx)));
             app.MapPost("/front/sign", (HttpContext ctx) => front.SignEndpointAsync(ctx));
-            app.MapPost("/front/verify", (HttpContext ctx) => front.VerifyEndpointAsync(ctx));
         });
         PublicIpUri = await Web(Settings.IpPort, app => app.MapGet("/", (HttpContext ctx) => Text(ctx, 200, Front.RemoteAddress(ctx))));
     }
@@ -128,20 +123,13 @@ public sealed class StandInServers : IAsyncDisposable
 
     Config BuildConfig() => new()
     {
-        R4BHost = R4bApiUri,
         CertServiceURI = CertServiceUri,
         R4BFrontURI = FrontUri,
-        EmailHost = SmtpHost,
+        EmailHost = "localhost",
         EmailHostPort = SmtpPort,
         EmailFrom = Settings.SmtpUser,
         EmailFromPassword = Settings.SmtpPassword,
         EmailTo = Settings.SupportEmail,
-        SMTPHost = SmtpHost,
-        SMTPPort = SmtpPort,
-        SMTPUserName = Settings.SmtpUser,
-        SMTPPassword = Settings.SmtpPassword,
-        SMTPSenderMail = Settings.SmtpUser,
-        SMTPEnableSSL = true,
     };
 
     // ---- control (tests and POST /stub/{op}?login=...) ----

@@ -27,11 +27,6 @@ public sealed class StandInSettings
     public string SmtpPassword { get; set; } = "Relay#Pass-2024";
     /// <summary>The config's EmailTo (STUB_SUPPORT_EMAIL).</summary>
     public string SupportEmail { get; set; } = "support@stand-in.test";
-    /// <summary>SMTP STARTTLS certificate and key, PEM (STUB_SMTP_CERT, STUB_SMTP_KEY).</summary>
-    public string SmtpCertFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "localhost.pem");
-    public string SmtpKeyFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "localhost.key");
-    /// <summary>Lifetime of an R4B token (STUB_TOKEN_MINUTES).</summary>
-    public TimeSpan TokenLifetime { get; set; } = TimeSpan.FromMinutes(30);
     /// <summary>Where the stand-ins report what they do; null for silence.</summary>
     public Action<string> Log { get; set; }
 
@@ -50,9 +45,6 @@ public sealed class StandInSettings
         s.SmtpUser = Str("STUB_SMTP_USER", s.SmtpUser);
         s.SmtpPassword = Str("STUB_SMTP_PASSWORD", s.SmtpPassword);
         s.SupportEmail = Str("STUB_SUPPORT_EMAIL", s.SupportEmail);
-        s.SmtpCertFile = Str("STUB_SMTP_CERT", s.SmtpCertFile);
-        s.SmtpKeyFile = Str("STUB_SMTP_KEY", s.SmtpKeyFile);
-        s.TokenLifetime = TimeSpan.FromMinutes(Int("STUB_TOKEN_MINUTES", (int)s.TokenLifetime.TotalMinutes));
         return s;
     }
 
