@@ -66,6 +66,9 @@ public class SignTests(AppFixture app)
     public async Task TheFrontGetsEveryDocumentSignedAfterThePin()
     {
         await app.SignInWithCertificate("dave");
+        var log = Path.Combine(Environment.CurrentDirectory, "logs", $"{DateTime.Now:yyyy-MM-dd}.txt");
+        int SignErrors() => File.Exists(log) ? File.ReadAllText(log).Split("Sign error").Length - 1 : 0;
+        var before = SignErrors();
 
         var result = await Sign("123456");
 
@@ -74,6 +77,11 @@ public class SignTests(AppFixture app)
         var signatures = result.Response!.Value.GetProperty("SignedDocuments").EnumerateArray().Select(s => s.GetString()!).ToList();
         Assert.Equal(Orders.Count, signatures.Count);
         Assert.All(Orders.Zip(signatures), pair => Assert.True(app.Servers.VerifyDocumentSignature(Dave, pair.First, pair.Second)));
+
+        // Only the refused signing is logged as an error.
+        Assert.Equal(1, Answer(await Sign("000000")).Code);
+        await app.WaitUntil(() => SignErrors() > before);
+        Assert.Equal(before + 1, SignErrors());
     }
 
     [Fact]

@@ -297,7 +297,7 @@ public class SignController : WebApiController
     {
         try
         {
-            if (!response.Contains("\"ErrorCode\": 0"))
+            if (!response.Contains("\"ErrorCode\":0"))
             {
                 logger.WriteLogAsync($"Sign error => {response}");
             }
