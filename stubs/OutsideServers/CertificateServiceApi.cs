@@ -15,20 +15,10 @@ sealed class CertificateServiceApi(Records records, Action<string> log)
 
     public async Task HandleAsync(HttpContext ctx, string action)
     {
-        string body = await new StreamReader(ctx.Request.Body, Encoding.UTF8).ReadToEndAsync();
-        global::Data data = null;
-        CertResponse response;
-        try
-        {
-            // Default System.Text.Json settings, as the app uses: PascalCase, case-sensitive.
-            data = JsonSerializer.Deserialize<global::Data>(body);
-        }
-        catch (JsonException) { }
-        if (data == null)
-            response = Error(null, 6, "The request body is not a valid order JSON.");
-        else
-            response = Process(action, data, ctx.Request.Headers["SIGN"].ToString());
-        log?.Invoke($"Cert {action} (user {data?.Id}, terminal {data?.TerminalID}) -> {response.ErrorCode} {response.Message}");
+        // Default System.Text.Json settings, as the app uses: PascalCase, case-sensitive.
+        var data = await JsonSerializer.DeserializeAsync<global::Data>(ctx.Request.Body);
+        var response = Process(action, data, ctx.Request.Headers["SIGN"].ToString());
+        log?.Invoke($"Cert {action} (user {data.Id}, terminal {data.TerminalID}) -> {response.ErrorCode} {response.Message}");
         ctx.Response.ContentType = "application/json; charset=utf-8";
         await ctx.Response.WriteAsync(JsonSerializer.Serialize(response), Encoding.UTF8);
     }
@@ -52,16 +42,8 @@ sealed class CertificateServiceApi(Records records, Action<string> log)
             case "CertificateSignRequest":
                 if (!string.Equals(d.CheckSum, Hasher.GetMD5HexString(d.CSR), StringComparison.OrdinalIgnoreCase))
                     return Error(d.Id, 3, "The CheckSum does not match the CSR.");
-                CertificateRequest csr;
-                try
-                {
-                    csr = CertificateRequest.LoadSigningRequestPem(d.CSR, HashAlgorithmName.SHA256,
-                        CertificateRequestLoadOptions.Default, RSASignaturePadding.Pkcs1);
-                }
-                catch (CryptographicException e)
-                {
-                    return Error(d.Id, 5, "The CSR cannot be read: " + e.Message);
-                }
+                var csr = CertificateRequest.LoadSigningRequestPem(d.CSR, HashAlgorithmName.SHA256,
+                    CertificateRequestLoadOptions.Default, RSASignaturePadding.Pkcs1);
                 var issued = records.Issue(order, csr);
                 return issued == null
                     ? Error(d.Id, 4, $"The order is {records.Status(order)}, not OPENED.")

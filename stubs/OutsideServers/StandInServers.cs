@@ -58,7 +58,7 @@ public sealed class StandInServers : IAsyncDisposable
     {
         records = new Records(Settings);
         front = new Front(records, Settings);
-        smtp = SmtpStandIn.Start(Settings);
+        smtp = SmtpStandIn.Start(Settings, Settings.SmtpPort != 0 ? Settings.SmtpPort : FreePort());
         var r4b = new R4bApi(records, BuildConfig, Settings.Log);
         var certs = new CertificateServiceApi(records, Settings.Log);
 
@@ -68,10 +68,10 @@ public sealed class StandInServers : IAsyncDisposable
             app.MapPost("/stub/{op}", (HttpContext ctx, string op) => ControlEndpoint(ctx, op));
         });
         CertServiceUri = await Web(Settings.CertPort, app =>
-            app.MapPost("/{action}", (HttpContext ctx, string action) =>
-                CertificateServiceApi.Actions.FirstOrDefault(a => a.Equals(action, StringComparison.OrdinalIgnoreCase)) is { } known
-                    ? certs.HandleAsync(ctx, known)
-                    : Text(ctx, 404, JsonSerializer.Serialize(new { Id = (string)null, ErrorCode = 404, Message = "Unknown action " + action }))));
+        {
+            foreach (var action in CertificateServiceApi.Actions)
+                app.MapPost("/" + action, (HttpContext ctx) => certs.HandleAsync(ctx, action));
+        });
         FrontUri = await Web(Settings.FrontPort, app =>
         {
             app.MapGet("/ip", (HttpContext ctx) => Text(ctx, 200, Front.RemoteAddress(ctx)));
