@@ -53,6 +53,13 @@ public class SignTests(AppFixture app)
     private static (int Code, string Message) Answer(FrontSignResult result) =>
         (result.Response!.Value.GetProperty("ErrorCode").GetInt32(), result.Response.Value.GetProperty("ErrorMessage").GetString()!);
 
+    /// <summary>How many answers today's log holds as "Sign error".</summary>
+    private static int SignErrors()
+    {
+        var log = Path.Combine(Environment.CurrentDirectory, "logs", $"{DateTime.Now:yyyy-MM-dd}.txt");
+        return File.Exists(log) ? File.ReadAllText(log).Split("Sign error").Length - 1 : 0;
+    }
+
     private static void ChangeCertificate(Action<LanleRex.Database.Models.Certificate> change)
     {
         using var db = new ApplicationContext();
@@ -66,9 +73,7 @@ public class SignTests(AppFixture app)
     public async Task TheFrontGetsEveryDocumentSignedAfterThePin()
     {
         await app.SignInWithCertificate("dave");
-        var log = Path.Combine(Environment.CurrentDirectory, "logs", $"{DateTime.Now:yyyy-MM-dd}.txt");
-        int SignErrors() => File.Exists(log) ? File.ReadAllText(log).Split("Sign error").Length - 1 : 0;
-        var before = SignErrors();
+        var errors = SignErrors();
 
         var result = await Sign("123456");
 
@@ -77,11 +82,7 @@ public class SignTests(AppFixture app)
         var signatures = result.Response!.Value.GetProperty("SignedDocuments").EnumerateArray().Select(s => s.GetString()!).ToList();
         Assert.Equal(Orders.Count, signatures.Count);
         Assert.All(Orders.Zip(signatures), pair => Assert.True(app.Servers.VerifyDocumentSignature(Dave, pair.First, pair.Second)));
-
-        // Only the refused signing is logged as an error.
-        Assert.Equal(1, Answer(await Sign("000000")).Code);
-        await app.WaitUntil(() => SignErrors() > before);
-        Assert.Equal(before + 1, SignErrors());
+        Assert.Equal(errors, SignErrors());
     }
 
     [Fact]
@@ -134,7 +135,9 @@ public class SignTests(AppFixture app)
         var page = await app.SignInWithCertificate("grace");
 
         Assert.Equal(14, Answer(await Sign(null, Grace)).Code);
+        var errors = SignErrors();
         Assert.Equal(1, Answer(await Sign("000000", Grace)).Code);
+        await app.WaitUntil(() => SignErrors() == errors + 1);
 
         var serial = app.User("grace")!.Certificate.CertificateSN;
         ChangeCertificate(c => c.CertificateSN = "0BADC0DE");
