@@ -134,10 +134,10 @@ public class SignTests(AppFixture app)
     {
         var page = await app.SignInWithCertificate("grace");
 
-        Assert.Equal(14, Answer(await Sign(null, Grace)).Code);
         var errors = SignErrors();
+        Assert.Equal(14, Answer(await Sign(null, Grace)).Code);
         Assert.Equal(1, Answer(await Sign("000000", Grace)).Code);
-        await app.WaitUntil(() => SignErrors() == errors + 1);
+        await app.WaitUntil(() => SignErrors() == errors + 2);
 
         var serial = app.User("grace")!.Certificate.CertificateSN;
         ChangeCertificate(c => c.CertificateSN = "0BADC0DE");
