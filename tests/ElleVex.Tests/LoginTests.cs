@@ -61,6 +61,12 @@ public class LoginTests(AppFixture app)
         await app.WaitUntil(() => AppFixture.Named<Grid>(login, "MainContent").IsVisible);
         Assert.False(app.User("demo")!.CurrentUser);
         Assert.Contains("(1)", await app.WaitFor(() => app.Host.Alerts.FirstOrDefault()));
+
+        // Signing in by hand keeps the password for the next start.
+        await app.SignIn("demo");
+        await app.WaitFor(() => app.CurrentPage as Certificates);
+        await restart();
+        await app.WaitFor(() => app.CurrentPage as Certificates);
     }
 
     [Fact]

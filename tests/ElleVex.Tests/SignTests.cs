@@ -162,6 +162,12 @@ public class SignTests(AppFixture app)
         Assert.Equal(11, Answer(await Sign("123456", Grace)).Code);
         await app.WaitUntil(() => AppFixture.Named<Label>(page.Content, "CertificateStatus").Text == "Expired");
 
+        // Asked while another page shows, the PIN comes up there and the answer keeps its code.
+        await app.Host.OnUi(() => AppFixture.Click(page, LocalizationResourceManager.Instance["settings"]));
+        var settings = await app.WaitFor(() => app.CurrentPage as Settings);
+        Assert.Equal(11, Answer(await Sign("123456", Grace)).Code);
+        await app.Host.OnUi(() => settings.Navigation.PopAsync());
+
         app.Servers.EndSession("grace");
         Assert.Equal(13, Answer(await Sign("123456", Grace)).Code);
         await app.WaitFor(() => app.CurrentPage as LoginPage);

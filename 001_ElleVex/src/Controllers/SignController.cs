@@ -133,7 +133,7 @@ public class SignController : WebApiController
                                 Application.Current?.Windows[0]?.Activate();
                                 mainPage?.LoadingView(true);
 
-                                var result = await mainPage?.ShowPopupAsync<string>(new ConfirmSign(), new CommunityToolkit.Maui.PopupOptions()
+                                var result = await currentPage.ShowPopupAsync<string>(new ConfirmSign(), new CommunityToolkit.Maui.PopupOptions()
                                 {
                                     CanBeDismissedByTappingOutsideOfPopup = false,
                                 }, default);
@@ -394,7 +394,7 @@ public class SignController : WebApiController
                 Certificates? mainPage = currentPage?.CurrentPage as Certificates;
                 await MainThread.InvokeOnMainThreadAsync(() =>
                 {
-                    mainPage.ReloadCertificate(user);
+                    mainPage?.ReloadCertificate(user);
                 });
                 return new DocumentSignResponse()
                 {
@@ -410,7 +410,7 @@ public class SignController : WebApiController
                 Certificates? mainPage = currentPage?.CurrentPage as Certificates;
                 await MainThread.InvokeOnMainThreadAsync(() =>
                 {
-                    mainPage.ReloadCertificate(user);
+                    mainPage?.ReloadCertificate(user);
                 });
                 return new DocumentSignResponse()
                 {

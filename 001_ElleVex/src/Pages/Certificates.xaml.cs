@@ -227,6 +227,7 @@ public partial class Certificates : ContentPage
             await DisplayError(ex.Message,null);
             CurrentView.ProgressStatus(false, false);
             CurrentView.ShowMessage(CertificateErrorMessageEnum.MainError);
+            BlockAppearing = false;
         }
     }
 
@@ -246,13 +247,13 @@ public partial class Certificates : ContentPage
             else if (response.ErrorCode == 98) {
                 certificate.CertificateStatus = CertificateStatusEnum.Created;
                 dbContext.SaveChanges();
-                CurrentView.UpdateData(user.Certificate);
+                CurrentView.UpdateData(certificate);
                 return false;
             }
             else if (response.ErrorCode == 99) {
                 certificate.CertificateStatus = CertificateStatusEnum.Blocked;
                 dbContext.SaveChanges();
-                CurrentView.UpdateData(user.Certificate);
+                CurrentView.UpdateData(certificate);
                 return false;
             }
             else if (response.ErrorCode != 0 && response.ErrorCode != 3) {

@@ -118,6 +118,7 @@ public partial class LoginPage : ContentPage
                 {
                     user.R4bToken = userData.TokenValue;
                     user.CurrentUser = true;
+                    user.PasswordHash = Hasher.GetMD5HexString(Password.Text);
                     user.PrivateKey = userInfo?.PrivateKey;
                     user.Certificate = await CertificateWorkspace.SetupUserCertificates(UserCertificates);
                     user.LastCulture = LocalizationResourceManager.Instance.GetCurrentCulture().Name;
@@ -300,8 +301,8 @@ public partial class LoginPage : ContentPage
                         }
                     }
                 }
-
-                await DisplayError(LoginResult.ErrorText, LoginResult.ErrorCode);
+                else
+                    await DisplayError(LoginResult.ErrorText, LoginResult.ErrorCode);
             }
             user.CurrentUser = false;
             dbContext.SaveChanges();

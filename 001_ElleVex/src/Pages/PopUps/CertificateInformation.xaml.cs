@@ -40,7 +40,7 @@ public partial class CertificateInformation : Popup<CertificateInformationResult
                     new Dictionary<DevicePlatform, IEnumerable<string>>
                     {
                         {DevicePlatform.WinUI, new[] { ".pfx", ".crt" } },
-                        {DevicePlatform.Android, new[] { ".pfx", ".crt", "application/x-pkcs12" } }
+                        {DevicePlatform.Android, new[] { "application/x-pkcs12", "application/x-x509-ca-cert" } }
                     })
         });
 
