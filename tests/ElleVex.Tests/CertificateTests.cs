@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -171,11 +172,24 @@ public class CertificateTests(AppFixture app)
         var order = await r4b.CreateOrder(orderPassword, user.R4bToken);
         using var rsa = RSA.Create(2048);
         var csr = new CertificateRequest("CN=frank", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
-        await app.Services.GetRequiredService<ICertificateService>().CertificateSignRequest(new()
+        var data = new Data { Id = "108", TerminalID = order.PosCode!, Email = "frank", Password = orderPassword.ToString(), CSR = csr, CheckSum = Hasher.GetMD5HexString(csr) };
+
+        // Waiting on the UI thread for the order to complete leaves that thread free.
+        var completed = await app.Host.OnUi(() => Task.FromResult(app.Services.GetRequiredService<ICertificateService>().GetStatus(new()
         {
-            MainData = new Data { Id = "108", TerminalID = order.PosCode!, Email = "frank", Password = orderPassword.ToString(), CSR = csr, CheckSum = Hasher.GetMD5HexString(csr) },
-            GlobalSecretKey = order.GlobalSecretKey!
-        });
+            MainData = data, GlobalSecretKey = order.GlobalSecretKey!, Sleep = TimeSpan.FromSeconds(1.5), TargetStatus = "COMPLETED"
+        })));
+        var slowest = TimeSpan.Zero;
+        for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(2);)
+        {
+            var queued = Stopwatch.GetTimestamp();
+            var waited = await app.Host.OnUi(() => Task.FromResult(Stopwatch.GetElapsedTime(queued)));
+            slowest = waited > slowest ? waited : slowest;
+        }
+        Assert.True(slowest < TimeSpan.FromSeconds(0.5), $"The UI thread was held for {slowest}.");
+
+        await app.Services.GetRequiredService<ICertificateService>().CertificateSignRequest(new() { MainData = data, GlobalSecretKey = order.GlobalSecretKey! });
+        Assert.Equal("COMPLETED", (await completed).Message);
         var unconfirmed = (await r4b.GetLastCertificate(user))!;
         Assert.False(await Assign(unconfirmed));
         Assert.Equal(CertificateStatusEnum.Created, unconfirmed.CertificateStatus);

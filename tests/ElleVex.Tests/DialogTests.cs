@@ -77,6 +77,8 @@ public class DialogTests(AppFixture app)
             await app.Host.OnUi(() =>
             {
                 Assert.False(AppFixture.Named<Button>(other, "InstallBtn").IsVisible);
+                var elsewhere = new CertificateInformation(new Certificate { CertificateStatus = CertificateStatusEnum.InstalledToAnotherDevice });
+                Assert.Equal(Colors.Orange, AppFixture.Named<Label>(elsewhere, "CertificateStatus").TextColor);
                 Click(other, "X");
             });
             Assert.Equal(CertificateActionEnum.None, (await second).Result!.Action);

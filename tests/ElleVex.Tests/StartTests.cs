@@ -34,7 +34,7 @@ public class StartTests(AppFixture app)
             Assert.True(db.Config.Count() >= 0);
         Assert.False(string.IsNullOrEmpty(await SecureStorage.Default.GetAsync("db_pass")));
 
-        using var connection = new SqliteConnection($"Data Source={Environment.CurrentDirectory}/database\\user.db");
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(Environment.CurrentDirectory, "database", "user.db")};Pooling=False");
         connection.Open();
         var count = connection.CreateCommand();
         count.CommandText = "SELECT count(*) FROM sqlite_master";

@@ -39,14 +39,14 @@ namespace LanleRex.Database
                 SecureStorage.Default.SetAsync("db_pass", key).GetAwaiter().GetResult();
             }
 
-            var connection = new SqliteConnection($"Data Source={folderPath}\\user.db");
+            var connection = new SqliteConnection($"Data Source={Path.Combine(folderPath, "user.db")}");
             connection.Open();
 
             var command = connection.CreateCommand();
             command.CommandText = $"PRAGMA key = '{key.Replace("'", "''")}';";
             command.ExecuteNonQuery();
 
-            options.UseSqlite(connection);
+            options.UseSqlite(connection, contextOwnsConnection: true);
         }
     }
 }

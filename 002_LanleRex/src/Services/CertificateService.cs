@@ -60,7 +60,7 @@ namespace LanleRex.Services
                 {
                     if (certResult.Message != request.TargetStatus)
                     {
-                        Thread.Sleep(request.Sleep.Value);
+                        await Task.Delay(request.Sleep.Value);
                         return await GetStatus(request);
                     }
                 }

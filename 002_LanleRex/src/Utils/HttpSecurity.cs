@@ -62,7 +62,7 @@ namespace LanleRex.Utils
         public static bool VerifyHmac(string data, string receivedHmac, byte[] HmacKey)
         {
             string computedHmac = ComputeHmac(data, HmacKey);
-            return computedHmac == receivedHmac;
+            return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(computedHmac), Encoding.UTF8.GetBytes(receivedHmac));
         }
     }
 }

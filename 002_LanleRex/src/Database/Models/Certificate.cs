@@ -52,12 +52,16 @@ namespace LanleRex.Database.Models
             switch (CertificateStatus)
             {
                 case CertificateStatusEnum.NotInstalled:
+                case CertificateStatusEnum.InstalledToAnotherDevice:
+                case CertificateStatusEnum.Creating:
+                case CertificateStatusEnum.Created:
                     content = "Orange";
                     break;
                 case CertificateStatusEnum.Installed:
                     content = "Green";
                     break;
                 case CertificateStatusEnum.Invalid:
+                case CertificateStatusEnum.Blocked:
                     content = "Red";
                     break;
                 case CertificateStatusEnum.Expired:
