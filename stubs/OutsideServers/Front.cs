@@ -37,7 +37,7 @@ public sealed class FrontSignResult
 sealed class Front(Records records, StandInSettings settings)
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) }; // the app waits for a PIN
-    internal static readonly JsonSerializerOptions Loose = new() { PropertyNameCaseInsensitive = true };
+    static readonly JsonSerializerOptions Loose = new() { PropertyNameCaseInsensitive = true };
 
     public static string RemoteAddress(HttpContext ctx)
     {

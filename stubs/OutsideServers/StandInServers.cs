@@ -129,7 +129,7 @@ public sealed class StandInServers : IAsyncDisposable
         EmailHostPort = SmtpPort,
         EmailFrom = Settings.SmtpUser,
         EmailFromPassword = Settings.SmtpPassword,
-        EmailTo = Settings.SupportEmail,
+        EmailTo = "support@stand-in.test",
     };
 
     // ---- control (tests and POST /stub/{op}?login=...) ----

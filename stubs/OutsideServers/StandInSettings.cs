@@ -25,8 +25,6 @@ public sealed class StandInSettings
     public string SmtpUser { get; set; } = "logs@stand-in.test";
     /// <summary>Its password, also the config's EmailFromPassword (STUB_SMTP_PASSWORD).</summary>
     public string SmtpPassword { get; set; } = "Relay#Pass-2024";
-    /// <summary>The config's EmailTo (STUB_SUPPORT_EMAIL).</summary>
-    public string SupportEmail { get; set; } = "support@stand-in.test";
     /// <summary>Where the stand-ins report what they do; null for silence.</summary>
     public Action<string> Log { get; set; }
 
@@ -44,7 +42,6 @@ public sealed class StandInSettings
         s.DataDir = Str("STUB_DATA_DIR", s.DataDir);
         s.SmtpUser = Str("STUB_SMTP_USER", s.SmtpUser);
         s.SmtpPassword = Str("STUB_SMTP_PASSWORD", s.SmtpPassword);
-        s.SupportEmail = Str("STUB_SUPPORT_EMAIL", s.SupportEmail);
         return s;
     }
 
