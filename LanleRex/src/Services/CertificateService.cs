@@ -81,7 +81,7 @@ namespace LanleRex.Services
             // Add it to the default request
             _client.DefaultRequestHeaders.Add("SIGN", signature);
 
-            var data = new StringContent(JsonSerializer.Serialize((body)), Encoding.UTF8, "application/json");
+            var data = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
 
             var result = await (await _client.PostAsync(configuration?.CertServiceURI + "/" + action, data)).Content.ReadAsStringAsync();
 

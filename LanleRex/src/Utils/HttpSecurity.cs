@@ -10,8 +10,6 @@ namespace LanleRex.Utils
         {
             using (var rsa = RSA.Create())
             {
-                byte[] encryptedBytes = Convert.FromBase64String(encryptedText);
-
                 rsa.ImportRSAPrivateKey(Convert.FromBase64String(privateKey), out _);
 
                 return rsa.Decrypt(Convert.FromBase64String(encryptedText), RSAEncryptionPadding.OaepSHA256);
@@ -45,7 +43,6 @@ namespace LanleRex.Utils
 
                 // Decrypt string
                 byte[] decryptedBytes = decryptor.TransformFinalBlock(Convert.FromBase64String(encryptedText), 0, Convert.FromBase64String(encryptedText).Length);
-                var strw = Encoding.UTF8.GetString(decryptedBytes);
                 return Encoding.UTF8.GetString(decryptedBytes);
             }
         }

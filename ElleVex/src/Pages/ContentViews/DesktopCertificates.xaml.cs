@@ -85,12 +85,6 @@ public partial class DesktopCertificates : ContentView, ICertificatesPage
     private async void CopySN(object sender, EventArgs e)
     {
         await Clipboard.Default.SetTextAsync(CertificateSN.Text);
-        var cancellationTokenSource = new CancellationTokenSource();
-        string text = "CN was copyed!";
-        var duration = CommunityToolkit.Maui.Core.ToastDuration.Short;
-        double fontSize = 14;
-
-        var toast = Toast.Make(text, duration, fontSize);
-        await toast.Show(cancellationTokenSource.Token);
+        await Toast.Make("CN was copyed!", CommunityToolkit.Maui.Core.ToastDuration.Short, 14).Show();
     } 
 }
