@@ -22,11 +22,11 @@ public partial class TrayIconView : ContentView
     [RelayCommand]
     public void Open()
     {
-        var window = Microsoft.Maui.Controls.Application.Current;
-        if (window == null)
+        var application = Microsoft.Maui.Controls.Application.Current;
+        if (application == null)
             return;
-        window.Windows[0].Show(true);
-        window.Windows[0].Activate();
+        application.Windows[0].Show(true);
+        application.Windows[0].Activate();
     }
 
     [RelayCommand]
