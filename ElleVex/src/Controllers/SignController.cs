@@ -67,7 +67,7 @@ public class SignController : WebApiController
                     await this.HttpContext.SendStringAsync(JsonSerializer.Serialize(
                         new DocumentSignResponse()
                         {
-                            ErrorCode = 3,
+                            ErrorCode = (int)ErrorEnum.UserIsNotAuthorizedYet,
                             ErrorMessage = this.rm.GetString("UserIsNotAuthorizedYet",ValidateCulure()),
                             SignedDocuments = new List<string>()
                         }), "text/plain", Encoding.UTF8);
@@ -75,7 +75,7 @@ public class SignController : WebApiController
                 else
                 {
                     DecryptResult decryptingResult = DecryptingRequest(req, user, culture);
-                    if (decryptingResult.ErrorCode != 0)
+                    if (decryptingResult.ErrorCode != ErrorEnum.Success)
                     {
                         if (this.AesKey != null && this.AesIV != null)
                         {
@@ -104,7 +104,7 @@ public class SignController : WebApiController
                         {
                             await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                             {
-                                ErrorCode = 9,
+                                ErrorCode = (int)ErrorEnum.InvalidPublicIP,
                                 ErrorMessage = this.rm.GetString("InvalidPublicIP", culture)
                             }), culture), "text/plain", Encoding.UTF8);
                         }
@@ -146,7 +146,7 @@ public class SignController : WebApiController
                             {
                                 await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                                 {
-                                    ErrorCode = 14,
+                                    ErrorCode = (int)ErrorEnum.SignIsCanceled,
                                     ErrorMessage = this.rm.GetString(nameof(ErrorEnum.SignIsCanceled), culture),
                                     SignedDocuments = new List<string>()
                                 }), culture), "text/plain", Encoding.UTF8);
@@ -156,7 +156,7 @@ public class SignController : WebApiController
                                 if (user.Certificate.UserPin == Hasher.GetMD5HexString(userPin))
                                 {
                                     DocumentSignResponse isCertValid = await IsCertValid(user.Certificate, user, culture);
-                                    if (isCertValid.ErrorCode == 0)
+                                    if (isCertValid.ErrorCode == (int)ErrorEnum.Success)
                                     {
                                         X509Certificate2? certificate = await CertificateWorkspace.GetInstalledCertificate(user.Certificate);
                                         if (certificate != null && certificate.HasPrivateKey)
@@ -174,7 +174,7 @@ public class SignController : WebApiController
 
                                             await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                                             {
-                                                ErrorCode = 0,
+                                                ErrorCode = (int)ErrorEnum.Success,
                                                 ErrorMessage = this.rm.GetString(nameof(ErrorEnum.Success), culture),
                                                 SignedDocuments = signedDocuments
                                             }), culture), "text/plain", Encoding.UTF8);
@@ -183,7 +183,7 @@ public class SignController : WebApiController
                                         {
                                             await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                                             {
-                                                ErrorCode = 2,
+                                                ErrorCode = (int)ErrorEnum.CertificateNotYetInstalled,
                                                 ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateNotYetInstalled), culture),
                                                 SignedDocuments = new List<string>()
                                             }), culture), "text/plain", Encoding.UTF8);
@@ -198,7 +198,7 @@ public class SignController : WebApiController
                                 {
                                     await this.HttpContext.SendStringAsync(EncryptResponse(JsonSerializer.Serialize(new DocumentSignResponse()
                                     {
-                                        ErrorCode = 1,
+                                        ErrorCode = (int)ErrorEnum.IncorrectCertificatePassword,
                                         ErrorMessage = this.rm.GetString(nameof(ErrorEnum.IncorrectCertificatePassword), culture),
                                         SignedDocuments = new List<string>()
                                     }), culture), "text/plain", Encoding.UTF8);
@@ -215,7 +215,7 @@ public class SignController : WebApiController
                     await this.HttpContext.SendStringAsync(JsonSerializer.Serialize(
                         new DocumentSignResponse()
                         {
-                            ErrorCode = 7,
+                            ErrorCode = (int)ErrorEnum.EncryptedKeysIsRequired,
                             ErrorMessage = this.rm.GetString(nameof(ErrorEnum.EncryptedKeysIsRequired),ValidateCulure())
                         }), "text/plain", Encoding.UTF8);
                 }
@@ -224,7 +224,7 @@ public class SignController : WebApiController
                     await this.HttpContext.SendStringAsync(JsonSerializer.Serialize(
                         new DocumentSignResponse()
                         {
-                            ErrorCode = 8,
+                            ErrorCode = (int)ErrorEnum.HMACSignatureIsRequired,
                             ErrorMessage = this.rm.GetString(nameof(ErrorEnum.HMACSignatureIsRequired),ValidateCulure())
                         }), "text/plain", Encoding.UTF8);
                 }
@@ -235,7 +235,7 @@ public class SignController : WebApiController
             await logger.WriteLogAsync($"SignController error => {ex.Message}");
             await this.HttpContext.SendStringAsync(JsonSerializer.Serialize(new DocumentSignResponse()
             {
-                ErrorCode = -1,
+                ErrorCode = (int)ErrorEnum.InternalError,
                 ErrorMessage = ex.Message,
                 SignedDocuments = new List<string>()
             }), "text/plain", Encoding.UTF8);
@@ -345,7 +345,7 @@ public class SignController : WebApiController
                     });
                     return new DocumentSignResponse()
                     {
-                        ErrorCode = 13,
+                        ErrorCode = (int)ErrorEnum.SessionIsOver,
                         ErrorMessage = this.rm.GetString(nameof(ErrorEnum.SessionIsOver), culture)
                     };
                 }
@@ -353,7 +353,7 @@ public class SignController : WebApiController
                 {
                     return new DocumentSignResponse()
                     {
-                        ErrorCode = 10,
+                        ErrorCode = (int)ErrorEnum.CertificateNotFound,
                         ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateNotFound), culture)
                     };
                 }
@@ -369,7 +369,7 @@ public class SignController : WebApiController
                 });
                 return new DocumentSignResponse()
                 {
-                    ErrorCode = 13,
+                    ErrorCode = (int)ErrorEnum.SessionIsOver,
                     ErrorMessage = this.rm.GetString(nameof(ErrorEnum.SessionIsOver), culture)
                 };
             }
@@ -378,7 +378,7 @@ public class SignController : WebApiController
         {
             return new DocumentSignResponse()
             {
-                ErrorCode = 10,
+                ErrorCode = (int)ErrorEnum.CertificateNotFound,
                 ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateNotFound), culture)
             };
         }
@@ -398,7 +398,7 @@ public class SignController : WebApiController
                 });
                 return new DocumentSignResponse()
                 {
-                    ErrorCode = 11,
+                    ErrorCode = (int)ErrorEnum.CertificateIsExpired,
                     ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateIsExpired), culture)
                 };
             }
@@ -414,7 +414,7 @@ public class SignController : WebApiController
                 });
                 return new DocumentSignResponse()
                 {
-                    ErrorCode = 12,
+                    ErrorCode = (int)ErrorEnum.CertificateIsInvalid,
                     ErrorMessage = this.rm.GetString(nameof(ErrorEnum.CertificateIsInvalid), culture)
                 };
             }
@@ -422,7 +422,7 @@ public class SignController : WebApiController
 
         return new DocumentSignResponse()
         {
-            ErrorCode = 0
+            ErrorCode = (int)ErrorEnum.Success
         };
     }
 
